@@ -1,8 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Reflection;
-using _3S.CoDeSys.Core.Components;
-using _3S.CoDeSys.Core.Objects;
+using _3S.ElreVia.Core.Components;
+using _3S.ElreVia.Core.Objects;
 
 namespace ELREVIA.Git.GitJsonArchive
 {

@@ -223,9 +223,9 @@ namespace ELREVIA.Git.GitJsonArchive
 			// The bytes follow the machine's endianness.
 			if (elementType?.IsPrimitive == true)
 			{
-				byte[] data = new byte[obj.Count * Marshal.SizeOf(elementType)];
 				Array array = Array.CreateInstance(elementType, obj.Count);
 				obj.CopyTo(array, 0);
+				byte[] data = new byte[Buffer.ByteLength(array)];
 				Buffer.BlockCopy(array, 0, data, 0, data.Length);
 
 				string encoded = Convert.ToBase64String(data);

@@ -28,8 +28,8 @@ namespace ELREVIA.Git.GitJsonArchive
 				bool storageThreadSafeAttributeDefined;
 				Type type = null;
 				
-				// check if information if already known
-				if (!s_hasThreadSafeStorage.TryGetValue(typeGuid, out storageThreadSafeAttributeDefined))
+				// check if information if already known; a type known to be unsafe is checked again, so it is refused again
+				if (!s_hasThreadSafeStorage.TryGetValue(typeGuid, out storageThreadSafeAttributeDefined) || !storageThreadSafeAttributeDefined)
 				{
 					// in case it is not known, determine the type ...
 					type = APEnvironment.TryGetType(typeGuid);
@@ -81,8 +81,7 @@ namespace ELREVIA.Git.GitJsonArchive
 				throw new ArgumentNullException(nameof(type));
 
 			IList<System.Reflection.MethodInfo> methods = new List<System.Reflection.MethodInfo>();
-			// GetMethod returns null when a method is missing, and IsOverride would then throw on
-			// it.
+			// GetMethod returns null when a method is missing, and a missing method is no override.
 			methods.Add(type.GetMethod(nameof(IArchivable.BeforeSerialize), new Type[] { }));
 			methods.Add(type.GetMethod(nameof(IArchivable4.BeforeSerialize), new[] { typeof(IArchiveVersionInfo) }));
 			methods.Add(type.GetMethod(nameof(IArchivable.AfterDeserialize), new Type[] { }));
@@ -101,7 +100,7 @@ namespace ELREVIA.Git.GitJsonArchive
 			// A method counts as overridden when the type that declares it differs from the type
 			// that declares its base definition.
 			return
-				method.DeclaringType != null &&
+				method?.DeclaringType != null &&
 				method.DeclaringType != method.GetBaseDefinition().DeclaringType;
 		}
 	}

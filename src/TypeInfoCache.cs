@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Concurrent;
-using _3S.CoDeSys.Core;
 
 namespace ELREVIA.Git.GitJsonArchive
 {
@@ -54,5 +53,59 @@ namespace ELREVIA.Git.GitJsonArchive
 		}
 
 		private static readonly Lazy<TypeInfoCache> Lazy = new Lazy<TypeInfoCache>(() => new TypeInfoCache());
+	}
+
+	/// <summary>
+	/// The reading twin of <see cref="GlobalSerializeTypeInfo"/>: the type that a TypeInfos full name
+	/// resolves to, or the exception that tells why it resolves to nothing.
+	/// </summary>
+	class GlobalDeserializeTypeInfo
+	{
+		public Type Type { get; }
+
+		public Exception Exception { get; }
+
+		private GlobalDeserializeTypeInfo(Type type, Exception exception)
+		{
+			Type = type;
+			Exception = exception;
+		}
+
+		/// <summary>
+		/// Resolves a type GUID in braces through the host, and a core-library or assembly-qualified
+		/// name through the runtime.
+		/// </summary>
+		public static GlobalDeserializeTypeInfo CreateGlobalDeserializeTypeInfo(string fullName)
+		{
+			try
+			{
+				Type type = fullName.StartsWith("{") ? APEnvironment.TryGetType(new Guid(fullName)) : Type.GetType(fullName, throwOnError: true);
+				if (type == null)
+				{
+					throw new TypeLoadException("No type is registered for " + fullName);
+				}
+				return new GlobalDeserializeTypeInfo(type, null);
+			}
+			catch (Exception e)
+			{
+				return new GlobalDeserializeTypeInfo(null, e);
+			}
+		}
+	}
+
+	/// <summary>
+	/// The reading twin of <see cref="SerializeTypeInfo"/>.
+	/// </summary>
+	class DeserializeTypeInfo
+	{
+		public string ShortName { get; }
+
+		public Type Type { get; }
+
+		public DeserializeTypeInfo(string shortName, GlobalDeserializeTypeInfo globalInfo)
+		{
+			this.ShortName = shortName;
+			this.Type = globalInfo.Type;
+		}
 	}
 }

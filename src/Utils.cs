@@ -1,6 +1,5 @@
 using System;
 using System.ComponentModel;
-using _3S.CoDeSys.Core.Language;
 
 namespace ELREVIA.Git.GitJsonArchive
 {
