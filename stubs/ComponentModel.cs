@@ -115,17 +115,7 @@ namespace _3S.ElreVia.Core.ComponentModel
 		/// </summary>
 		internal static IEnumerable<Type> LoadedTypes()
 		{
-			return AppDomain.CurrentDomain.GetAssemblies().Where(assembly => !assembly.IsDynamic).SelectMany(assembly =>
-			{
-				try
-				{
-					return assembly.GetTypes();
-				}
-				catch (ReflectionTypeLoadException e)
-				{
-					return e.Types.Where(type => type != null).ToArray();
-				}
-			});
+			return AppDomain.CurrentDomain.GetAssemblies().SelectMany(assembly => assembly.GetTypes());
 		}
 	}
 
