@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 using _3S.ElreVia.Core.Components;
 using _3S.ElreVia.Core.Objects;
@@ -35,7 +36,7 @@ namespace ELREVIA.Git.GitJsonArchive
 				Assembly assembly = obj.GetType().Assembly;
 				if (assembly != null)
 				{
-					PlugInGuidAttribute plugInGuidAttribute = assembly.GetCustomAttributes(typeof(PlugInGuidAttribute), false) is var a && a != null && a.Length > 0 ? a[0] as PlugInGuidAttribute : null;
+					PlugInGuidAttribute plugInGuidAttribute = assembly.GetCustomAttributes(typeof(PlugInGuidAttribute), false).FirstOrDefault() as PlugInGuidAttribute;
 					if (plugInGuidAttribute != null)
 					{
 
@@ -43,9 +44,9 @@ namespace ELREVIA.Git.GitJsonArchive
 						// An exact constraint gives the version directly. Other constraints are
 						// matched only against versions the fast plugin cache reports, and a miss
 						// leaves the version null.
-						if (constraint is ExactVersionConstraint)
+						if (constraint is ExactVersionConstraint exactConstraint)
 						{
-							version = ((ExactVersionConstraint)constraint).Version;
+							version = exactConstraint.Version;
 						}
 						else if (constraint != null) // We don't want to throw if we cannot find a version here, but we don't want to load the entire plugin registry either
 						{

@@ -560,7 +560,7 @@ namespace ELREVIA.Git.GitJsonArchive
 				{
 					FullName = guidAttr.Guid.ToString("B");
 					ProposedShortName = guidAttr.Guid.ToString("N").Substring(0, 8);
-					StorageVersionAttribute = (StorageVersionAttribute)type.GetCustomAttributes(typeof(StorageVersionAttribute), inherit: true).OfType<StorageVersionAttribute>().FirstOrDefault();
+					StorageVersionAttribute = type.GetCustomAttributes(typeof(StorageVersionAttribute), inherit: true).OfType<StorageVersionAttribute>().FirstOrDefault();
 					Converter = Utils.GetStringConverter(type);
 				}
 				else
