@@ -74,10 +74,10 @@ namespace ELREVIA.Git.GitJsonArchive
 				{
 					return version;
 				}
-				TypeGuidAttribute typeGuidAattribute = TypeGuidAttribute.FromObject(obj);
-				if (typeGuidAattribute != null)
+				TypeGuidAttribute typeGuidAttribute = TypeGuidAttribute.FromObject(obj);
+				if (typeGuidAttribute != null)
 				{
-					TypeInformation typeInformation = APEnvironment.TryGetTypeInformation(typeGuidAattribute.Guid);
+					TypeInformation typeInformation = APEnvironment.TryGetTypeInformation(typeGuidAttribute.Guid);
 					if (typeInformation != null)
 					{
 						if (typeInformation.OwningComponent is OwningPlugInComponent owningPlugInComponent)

@@ -331,12 +331,12 @@ namespace ELREVIA.Git.GitJsonArchive
 						}
 					}
 
-					int type = a.Key.GetType().FullName.CompareTo(b.Key.GetType().FullName);
-					if (type == 0)
+					int typeComparison = a.Key.GetType().FullName.CompareTo(b.Key.GetType().FullName);
+					if (typeComparison == 0)
 					{
 						return a.Key.ToString().CompareTo(b.Key.ToString());
 					}
-					return type;
+					return typeComparison;
 				}
 				catch
 				{
