@@ -82,9 +82,9 @@ namespace ELREVIA.Git.GitJsonArchive
 
 			IList<System.Reflection.MethodInfo> methods = new List<System.Reflection.MethodInfo>();
 			// GetMethod returns null when a method is missing, and a missing method is no override.
-			methods.Add(type.GetMethod(nameof(IArchivable.BeforeSerialize), new Type[] { }));
+			methods.Add(type.GetMethod(nameof(IArchivable.BeforeSerialize), Type.EmptyTypes));
 			methods.Add(type.GetMethod(nameof(IArchivable4.BeforeSerialize), new[] { typeof(IArchiveVersionInfo) }));
-			methods.Add(type.GetMethod(nameof(IArchivable.AfterDeserialize), new Type[] { }));
+			methods.Add(type.GetMethod(nameof(IArchivable.AfterDeserialize), Type.EmptyTypes));
 			foreach (var method in methods)
 			{
 				if (IsOverride(method))
