@@ -80,7 +80,7 @@ namespace ELREVIA.Git.GitJsonArchive
 			// Save cannot run before one of the Initialize overloads has set the stream.
 			if (_stream == null)
 			{
-				throw new InvalidOperationException($@"The writer has not been initialized yet.");
+				throw new InvalidOperationException("The writer has not been initialized yet.");
 			}
 
 			// The StreamWriter is disposed at the end of Save, which flushes it; leaveOpen keeps a
@@ -113,7 +113,7 @@ namespace ELREVIA.Git.GitJsonArchive
 		{
 			if (_stream == null)
 			{
-				throw new InvalidOperationException($@"The writer has not been initialized yet.");
+				throw new InvalidOperationException("The writer has not been initialized yet.");
 			}
 
 			// An empty dictionary is rejected together with null, and both raise
@@ -185,12 +185,12 @@ namespace ELREVIA.Git.GitJsonArchive
 
 			jsonWriter.WriteStartObject();
 			{
-				jsonWriter.WritePropertyName("Graph");
+				jsonWriter.WritePropertyName(Utils.Graph);
 				// The graph must be written before TypeInfos, because short names are assigned
 				// while the graph is being walked.
 				objectWriter.Write(null, obj, false, null, null);
 
-				jsonWriter.WritePropertyName("TypeInfos");
+				jsonWriter.WritePropertyName(Utils.TypeInfos);
 				objectWriter.WriteTypeInfo();
 			}
 			jsonWriter.WriteEndObject();
