@@ -8,7 +8,7 @@ namespace ELREVIA.Git.GitJsonArchive
 		internal const string Graph = nameof(Graph);
 		internal const string TypeInfos = nameof(TypeInfos);
 #pragma warning disable 612 // obsolete warning
-				public static TypeConverter GetStringConverter(Type type)
+		public static TypeConverter GetStringConverter(Type type)
 		{
 			// Returns a converter only if it can go both ways with strings, so values can be
 			// written as text and read back; otherwise null.
