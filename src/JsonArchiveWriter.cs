@@ -1,9 +1,6 @@
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
-using System.Runtime.InteropServices;
 using System.Text;
 using ELREVIA.Git.GitArchive;
 using ELREVIA.Git.GitJsonArchive.Services;
@@ -12,7 +9,6 @@ using _3S.ElreVia.Core.Objects;
 using _3S.ElreVia.Core;
 using _3S.ElreVia.Utilities;
 using Newtonsoft.Json;
-using ELREVIA.Git.GitJsonArchive.CustomExceptions;
 using _3S.ElreVia.Git.GitIntegration;
 
 namespace ELREVIA.Git.GitJsonArchive

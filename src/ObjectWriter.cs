@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
 using System.Reflection;
-using System.Runtime.InteropServices;
 using ELREVIA.Git.GitArchive;
 using ELREVIA.Git.GitJsonArchive.CustomExceptions;
 using ELREVIA.Git.GitJsonArchive.Services;
