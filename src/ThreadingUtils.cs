@@ -47,12 +47,12 @@ namespace ELREVIA.Git.GitJsonArchive
 					}
 				}
 
-				// in case we know for sure, that the type is not thread-save and overrides PreSerialize
-				// or PostDeserialize methods, we cannot create it in another thread than the main thread.
+				// in case we know for sure, that the type is not thread-save and overrides BeforeSerialize
+				// or AfterDeserialize methods, we cannot create it in another thread than the main thread.
 				// The other way round a missing override indicates that is "should" be still thread-save
 				if (type != null && !storageThreadSafeAttributeDefined)
 				{
-					if (TypeOverwritesSerializationBehavior(type))
+					if (TypeOverridesSerializationBehavior(type))
 					{
 						// add result for future creations to dictionary
 						s_hasThreadSafeStorage.TryAdd(typeGuid, false);
@@ -75,7 +75,7 @@ namespace ELREVIA.Git.GitJsonArchive
 			}
 		}
 
-		private static bool TypeOverwritesSerializationBehavior(Type type)
+		private static bool TypeOverridesSerializationBehavior(Type type)
 		{
 			if (type == null)
 				throw new ArgumentNullException(nameof(type));
