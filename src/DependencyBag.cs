@@ -5,7 +5,7 @@ using _3S.ElreVia.Git.GitIntegration;
 namespace ELREVIA.Git.GitJsonArchive
 {
 	/// <summary>
-	/// Container class for unresovled dependencies which are injected via 
+	/// Container class for unresolved dependencies which are injected via 
 	/// dependency injection manager.
 	/// </summary>
 	class DependencyBag : IDependencyInjectable

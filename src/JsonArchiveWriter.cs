@@ -101,7 +101,7 @@ namespace ELREVIA.Git.GitJsonArchive
 
 
 		/// <summary>
-		/// Saves multiple object unter one root node.
+		/// Saves multiple objects under one root node.
 		/// </summary>
 		/// <param name="objects">A dictionary containing key-value-pairs for the list of objects to be saved.</param>
 		/// <param name="profile">The profile the objects belong to</param>

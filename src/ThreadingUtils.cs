@@ -8,7 +8,7 @@ using _3S.ElreVia.Core.Objects;
 namespace ELREVIA.Git.GitJsonArchive
 {
 	/// <summary>
-	/// Container class providing methods for thread-save operations
+	/// Container class providing methods for thread-safe operations
 	/// </summary>
 	internal static class ThreadingUtils
 	{
@@ -37,7 +37,7 @@ namespace ELREVIA.Git.GitJsonArchive
 					// creation goes ahead.
 					if (type != null)
 					{
-						// ... and check if the type is annoated with the attribute
+						// ... and check if the type is annotated with the attribute
 						storageThreadSafeAttributeDefined = type.GetCustomAttributes(typeof(ThreadSafeStorageAttribute), false).Any();
 						if (storageThreadSafeAttributeDefined)
 						{
@@ -47,9 +47,9 @@ namespace ELREVIA.Git.GitJsonArchive
 					}
 				}
 
-				// in case we know for sure, that the type is not thread-save and overrides BeforeSerialize
+				// in case we know for sure, that the type is not thread-safe and overrides BeforeSerialize
 				// or AfterDeserialize methods, we cannot create it in another thread than the main thread.
-				// The other way round a missing override indicates that is "should" be still thread-save
+				// The other way round a missing override indicates that is "should" be still thread-safe
 				if (type != null && !storageThreadSafeAttributeDefined)
 				{
 					if (TypeOverridesSerializationBehavior(type))
@@ -60,7 +60,7 @@ namespace ELREVIA.Git.GitJsonArchive
 						throw new InvalidOperationException("Attempt to create an object which does not have thread-safe storage in a thread which is not the main thread.");
 					}
 
-					// if neither case applies, then assume thread-save access
+					// if neither case applies, then assume thread-safe access
 					s_hasThreadSafeStorage.TryAdd(typeGuid, true);
 				}
 			}
