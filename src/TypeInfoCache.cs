@@ -15,7 +15,7 @@ namespace ELREVIA.Git.GitJsonArchive
 		{
 			get
 			{
-				return Lazy.Value;
+				return LazyInstance.Value;
 			}
 		}
 
@@ -52,7 +52,7 @@ namespace ELREVIA.Git.GitJsonArchive
 			}
 		}
 
-		private static readonly Lazy<TypeInfoCache> Lazy = new Lazy<TypeInfoCache>(() => new TypeInfoCache());
+		private static readonly Lazy<TypeInfoCache> LazyInstance = new Lazy<TypeInfoCache>(() => new TypeInfoCache());
 	}
 
 	/// <summary>
